@@ -180,13 +180,12 @@ namespace USB_IO_Managed
             _log.DebugFormat("ReadPodInt(): Calling BulkRead() buffer length {0} Bytes ({1} Dwords)", dwLen, data.Length);
             try
             {
-                // An exception here is only logged. nRetVal stays 0, so the call then reports
-                // success with dwordsReturned left unchanged.
                 nRetVal = _managedWrapper.BulkRead(_podID, endPoint, dwLen, ref dwRead, data, channelNumber, ioIdentifier);
             }
             catch (Exception ex)
             {
                 _log.ErrorFormat("ReadPodInt() exception!{0}{1}", Environment.NewLine, ex);
+                nRetVal = USBErrors.ERR_INTERNAL_ERROR;
             }
 
             if (nRetVal != 0)
@@ -240,9 +239,8 @@ namespace USB_IO_Managed
             }
             catch (Exception ex)
             {
-                // As in ReadPodInt, an exception leaves nRetVal at 0, so the write is reported as
-                // successful.
                 _log.ErrorFormat("WritePodInt() exception!{0}{1}", Environment.NewLine, ex);
+                nRetVal = USBErrors.ERR_INTERNAL_ERROR;
             }
 
             if (nRetVal != 0)
@@ -290,7 +288,7 @@ namespace USB_IO_Managed
                     }
 
                     /* Now reverse parse the version from the filename. */
-                    string hexBuf = filename.Substring(filename.Length - 8);
+                    string hexBuf = filename.Substring(Math.Max(0, filename.Length - 8));
 
                     if (hexBuf.Length == 8)
                     {
@@ -670,6 +668,7 @@ namespace USB_IO_Managed
 
                     _managedWrapper = null;
                 }
+                _setupDone.Close();
 
                 base.Dispose();
 
@@ -685,13 +684,12 @@ namespace USB_IO_Managed
                 int nRetVal = 0;
                 try
                 {
-                    // An exception here is logged and the method returns true, because nRetVal
-                    // stays 0.
                     nRetVal = _managedWrapper.CancelBulkWrite(_podID, pipeNumber, channelNumber);
                 }
                 catch (Exception ex)
                 {
                     _log.ErrorFormat("CancelBulkWrite() exception!{0}{1}", Environment.NewLine, ex);
+                    nRetVal = USBErrors.ERR_INTERNAL_ERROR;
                 }
 
                 if (nRetVal != 0)
@@ -714,6 +712,7 @@ namespace USB_IO_Managed
                 catch (Exception ex)
                 {
                     _log.ErrorFormat("CancelBulkRead() exception!{0}{1}", Environment.NewLine, ex);
+                    nRetVal = USBErrors.ERR_INTERNAL_ERROR;
                 }
 
                 if (nRetVal != 0)

@@ -104,6 +104,7 @@ namespace USB_IO_Managed.Tests
         [Theory]
         [InlineData("plain.bin")]
         [InlineData("pod_fpga_0000abcg.bin")]
+        [InlineData("a_fpga_.bin")]
         public void LoadFPGAAlwaysLoadsImageWithoutVersionInName(string name)
         {
             Assert.True(_io.CreateHandle(0));
@@ -140,6 +141,12 @@ namespace USB_IO_Managed.Tests
             Assert.Equal(3u, count);
             Assert.Equal(new uint[] { 0x11223344, 0x55667788, 0x0000BBCC }, back);
             Assert.Equal(0u, ReadCount());
+
+            Assert.Equal(0, _io.RegisterIOScheduledDelegate(id => throw new InvalidOperationException()));
+            count = 99;
+            Assert.False(_io.WritePod(ref data, 2, 0, 3, 0, 3, 0));
+            Assert.False(_io.ReadPod(ref back, 0x86, 0, ref count, 0, 4));
+            Assert.Equal(0u, count);
         }
 
         [Fact]
