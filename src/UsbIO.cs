@@ -146,7 +146,7 @@ namespace USB_IO_Managed
                     if ((ret == 0) && (ulBoardVersion == 0))
                     { // the valid user code should not be 0 so ignoring it and forcing other criteria for program irrespective of ret value
                         _log.DebugFormat("UsbIO(): IsFirmwareLoaded : GetUserCode returned user code 0 in second attempt");
-                        ret = (int)(USBErrors.ERR_INTERNAL_ERROR);
+                        ret = USBErrors.ERR_INTERNAL_ERROR;
                     }
                 }
             }
@@ -212,7 +212,7 @@ namespace USB_IO_Managed
             else
             {
                 // The result rounds up to whole dwords. For example, 5 bytes read gives 2 dwords.
-                dwordsReturned = (uint)((dwRead + 3) / 4);
+                dwordsReturned = (dwRead + 3) / 4;
                 _log.DebugFormat("ReadPodInt(): BulkRead() returned {0} dword(s) ({1} byte(s))", dwordsReturned, dwRead);
             }
 
@@ -235,7 +235,7 @@ namespace USB_IO_Managed
             {
                 // PartialDWordOffset removes unused bytes from the last dword. For example, dwLen
                 // 3 with offset 2 sends 10 bytes.
-                nRetVal = _managedWrapper.BulkWrite(_podID, endPoint, dwLen*4 - (uint)PartialDWordOffset, data, channelNumber, ioIdentifier);
+                nRetVal = _managedWrapper.BulkWrite(_podID, endPoint, dwLen*4 - PartialDWordOffset, data, channelNumber, ioIdentifier);
             }
             catch (Exception ex)
             {
@@ -569,11 +569,11 @@ namespace USB_IO_Managed
                 }
                 _log.DebugFormat("ReadPod(endPoint = {0}) in", endPoint);
 
-                bool _retVal = this.ReadPodInt(data, endPoint, offset, ref dwordsReturned, channelNumber, ioIdentifier);
+                bool retVal = this.ReadPodInt(data, endPoint, offset, ref dwordsReturned, channelNumber, ioIdentifier);
 
                 _log.Debug("ReadPod() out");
 
-                return _retVal;
+                return retVal;
             }
 
             public override bool WritePod(ref uint[] data, byte endPoint, uint offset, uint dwLen, uint channelNumber, uint ioIdentifier, uint PartialDWordOffset)
